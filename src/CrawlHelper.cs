@@ -10,26 +10,18 @@ namespace HouseClient
         /// </summary>
         public static bool TrySubString(string s, string start, string end, out string result)
         {
-            result = null;
-            int from = string.IsNullOrEmpty(s) ? -1 : s.IndexOf(start);
-            if (from < 0)
-            {
-                return false;
-            }
-            from += start.Length;
-            int to = s.IndexOf(end, from);
-            if (to < 0)
-            {
-                return false;
-            }
-            result = s.Substring(from, to - from);
-            return true;
+            return TrySubString(s, start, end, false, out result);
         }
 
         /// <summary>
         /// The text between the first start and the last end after it.
         /// </summary>
         public static bool TrySubString2(string s, string start, string end, out string result)
+        {
+            return TrySubString(s, start, end, true, out result);
+        }
+
+        static bool TrySubString(string s, string start, string end, bool lastEnd, out string result)
         {
             result = null;
             int from = string.IsNullOrEmpty(s) ? -1 : s.IndexOf(start);
@@ -38,7 +30,7 @@ namespace HouseClient
                 return false;
             }
             from += start.Length;
-            int to = s.LastIndexOf(end);
+            int to = lastEnd ? s.LastIndexOf(end) : s.IndexOf(end, from);
             if (to < from)
             {
                 return false;
