@@ -614,23 +614,24 @@ namespace HouseClient
 
         double ratio()
         {
-            // n is 240 periods and i is the per-period value added to 1 to form R; the result
-            // scales the 70% amount in the 首付 row before it is divided by 240.
+            // n is 240 periods and i is the per-period value added to 1 to form R; the result is
+            // n times the annuity factor, so the 70% amount in the 首付 row times it, divided by
+            // 240, is the monthly payment.
             double n = 20.0 * 12.0;
             double i = 0.005458333333333333;
             double R = (1 + i);
-            double d = R * power(R, n) / power(R, n - 1);
+            double d = n * i * power(R, n) / (power(R, n) - 1);
             return d;
         }
 
         /// <summary>
-        /// Multiplies s into p n − 1 times, so it returns s to the power n − 1; for n of 1 or less
-        /// it returns 1.
+        /// Multiplies s into p n times, so it returns s to the power n; for n of 0 or less it
+        /// returns 1.
         /// </summary>
         double power(double s, double n)
         {
             double p = 1;
-            for (int i = 0; i < n - 1; i++)
+            for (int i = 0; i < n; i++)
             {
                 p = p * s;
             }

@@ -114,7 +114,7 @@ namespace HouseClient.Tests
             {
                 { "lx", "1" }, { "area", "01" }, { "xq", "1002" }, { "dz", "文一路88号" }, { "xqmc", "文教" },
                 { "xqdm", "11" }, { "fwgjc", "1" }, { "jzmj", "89.5" }, { "fx", "二室一厅" }, { "jg", "100" },
-                { "sf", "30" }, { "yg", "2948" }, { "zlc", "6" }, { "szlc", "3" }, { "bz", new string('好', 100) },
+                { "sf", "30" }, { "yg", "5239" }, { "zlc", "6" }, { "szlc", "3" }, { "bz", new string('好', 100) },
                 { "xm", "张先生" }, { "dh", "13800138000" }, { "Submit", "OK，我要发布" }
             };
             Assert.Equal(expected, expected.ToDictionary(kv => kv.Key, kv => posted[kv.Key]));
