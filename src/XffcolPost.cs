@@ -158,62 +158,62 @@ namespace HouseClient
 
         /// <summary>
         /// Splits the argument list of a script call such as new Array("a","b","c") into its
-        /// values, taking values delimited by the dot character. For example, with p2 = "a","b","c"
-        /// and dot '"', the first pass finds the quotes at 0 and 2 and adds a; each later pass sees
-        /// a comma with nothing but blanks before the next quote, so it moves pos3 onto that quote
-        /// and adds b, then c. The loop ends when no quote remains. Returns null for empty input.
+        /// values, taking values delimited by the quote character. For example, with
+        /// args = "a","b","c" and quote '"', the first pass finds the quotes at 0 and 2 and adds a;
+        /// each later pass sees a comma with nothing but blanks before the next quote, so it moves
+        /// comma onto that quote and adds b, then c. The loop ends when no quote remains. Returns null for empty input.
         /// </summary>
-        string[] ParseJsParam(string jsParam, char dot)
+        string[] ParseJsParam(string jsParam, char quote)
         {
-            List<string> params2 = null;
+            List<string> values = null;
             if (!string.IsNullOrEmpty(jsParam))
             {
-                string p2 = null;
-                // p2 is the text that CrawlHelper.TrySubString2 finds between "(" and ")"; all
+                string args = null;
+                // args is the text that CrawlHelper.TrySubString2 finds between "(" and ")"; all
                 // index arithmetic below works on it.
-                CrawlHelper.TrySubString2(jsParam, "(", ")", out p2);
-                params2 = new List<string>(4);
+                CrawlHelper.TrySubString2(jsParam, "(", ")", out args);
+                values = new List<string>(4);
                 int start = 0;
-                int start1 = 0;
-                int pos3 = 0;
-                for (; true; )
+                int end = 0;
+                int comma = 0;
+                while (true)
                 {
                     if (start == 0)
                     {
-                        start = p2.IndexOf(dot);
-                        pos3 = p2.IndexOf(',');
+                        start = args.IndexOf(quote);
+                        comma = args.IndexOf(',');
                     }
                     else if (start > 0)
                     {
-                        start1 = start;
-                        start = p2.IndexOf(dot, start1);
-                        pos3 = p2.IndexOf(',', start1);
+                        end = start;
+                        start = args.IndexOf(quote, end);
+                        comma = args.IndexOf(',', end);
                         // When the next delimiter lies beyond the comma and only blanks surround
                         // that comma, the comma is treated as a plain separator between two
                         // delimited values, so the delimiter branch below handles the next value.
-                        if (start > pos3)
+                        if (start > comma)
                         {
-                            if (string.IsNullOrEmpty(p2.Substring(pos3 + 1, start - pos3 - 1).Trim())
-                                && string.IsNullOrEmpty(p2.Substring(start1, pos3 - start1).Trim()))
+                            if (string.IsNullOrEmpty(args.Substring(comma + 1, start - comma - 1).Trim())
+                                && string.IsNullOrEmpty(args.Substring(end, comma - end).Trim()))
                             {
-                                pos3 = start;
+                                comma = start;
                             }
                         }
                     }
 
-                    if (pos3 < start && pos3 > start1)
+                    if (comma < start && comma > end)
                     {
-                        params2.Add(p2.Substring(start1, pos3 - start1).Trim());
-                        start = pos3 + 1;
+                        values.Add(args.Substring(end, comma - end).Trim());
+                        start = comma + 1;
                     }
                     else if (start == -1)
                     {
-                        if (pos3 > -1)
+                        if (comma > -1)
                         {
-                            pos3++;
-                            if (p2.Length > pos3)
+                            comma++;
+                            if (args.Length > comma)
                             {
-                                params2.Add(p2.Substring(pos3));
+                                values.Add(args.Substring(comma));
                             }
                         }
                         break;
@@ -224,16 +224,16 @@ namespace HouseClient
                         // character up to the following delimiter, and start is moved past the
                         // closing one.
                         start++;
-                        if (start < p2.Length)
+                        if (start < args.Length)
                         {
-                            start1 = p2.IndexOf(dot, start);
-                            if (start1 == -1)
+                            end = args.IndexOf(quote, start);
+                            if (end == -1)
                             {
-                                params2.Add(p2.Substring(start));
+                                values.Add(args.Substring(start));
                                 break;
                             }
-                            params2.Add(p2.Substring(start, start1 - start));
-                            start = start1 + 1;
+                            values.Add(args.Substring(start, end - start));
+                            start = end + 1;
                         }
                         else
                         {
@@ -243,12 +243,12 @@ namespace HouseClient
                 }
             }
 
-            if (params2 == null)
+            if (values == null)
             {
                 return null;
             }
 
-            return params2.ToArray();
+            return values.ToArray();
         }
 
         /// <summary>
