@@ -60,11 +60,11 @@ namespace HouseClient
             curPage.SetValue("x", "15");
             curPage.SetValue("y", "5");
 
-            string url2 = curPage.Form.GetAttributeString("action");
+            string actionUrl = curPage.Form.GetAttributeString("action");
             // The action attribute may be relative, so it is resolved against the login page
             // address.
-            url2 = HousePostBase.GetContextUrl(loginUrl, url2);
-            PostHelper.PostForm(url2, loginUrl, curPage, null, out body);
+            actionUrl = HousePostBase.GetContextUrl(loginUrl, actionUrl);
+            PostHelper.PostForm(actionUrl, loginUrl, curPage, null, out body);
 
             // The same welcome marker that CheckLogin looks for is the only success signal; any
             // other reply goes to GetErrorMessage.
@@ -468,8 +468,8 @@ namespace HouseClient
                             var es = e.GetElementsByTagName("input");
                             curPage.SetFieldValue(es[0], ((int)(CurrentHouseData.Price*0.3)).ToString());
                             double allmoney = CurrentHouseData.Price * 0.7*10000;
-                            int allperMoney = (int)(allmoney * ratio() / 240);
-                            curPage.SetFieldValue(es[1], allperMoney.ToString());
+                            int monthlyPayment = (int)(allmoney * ratio() / 240);
+                            curPage.SetFieldValue(es[1], monthlyPayment.ToString());
                         }
                     }
                     else if (title.Contains("楼高"))
@@ -515,21 +515,21 @@ namespace HouseClient
                 // into curPage's tp fields.
                 UploadImages();
 
-                string url2 = curPage.Form.GetAttributeString("action");
-                if (url2.StartsWith("?"))
+                string actionUrl = curPage.Form.GetAttributeString("action");
+                if (actionUrl.StartsWith("?"))
                 {
                     if (!CurUrl.Contains("?"))
                     {
-                        url2 = CurUrl + url2;
+                        actionUrl = CurUrl + actionUrl;
                     }
                     else
                     {
-                        url2 = CurUrl.Substring(0, CurUrl.IndexOf('?')) + url2;
+                        actionUrl = CurUrl.Substring(0, CurUrl.IndexOf('?')) + actionUrl;
                     }
                 }
                 else
                 {
-                    url2 = HousePostBase.GetContextUrl(CurUrl, url2);
+                    actionUrl = HousePostBase.GetContextUrl(CurUrl, actionUrl);
                 }
                 // Waits 12 seconds before submitting.
                 System.Threading.Thread.Sleep(12000);
@@ -537,7 +537,7 @@ namespace HouseClient
                 // Submit value is posted.
                 curPage.Remove("Submit");
                 curPage.SetValue("Submit", "OK，我要发布");
-                PostHelper.PostForm(url2, CurUrl, curPage, null, out body);
+                PostHelper.PostForm(actionUrl, CurUrl, curPage, null, out body);
 
                 if (body.Contains("成功"))
                 {
@@ -594,17 +594,17 @@ namespace HouseClient
                 // Each image is posted as the imgFile field with type image/jpeg; the reply is
                 // read as text.
                 string upbody = UploadImage(img, null, null, url, CurUrl, "imgFile", "image/jpeg");
-                string url2 = null;
-                if (CrawlHelper.TrySubString(upbody, "url\":\"", "\"", out url2))
+                string imageUrl = null;
+                if (CrawlHelper.TrySubString(upbody, "url\":\"", "\"", out imageUrl))
                 {
                     // Relative prefixes are cut at the last "..". For example,
                     // ..\/..\/upload\/a.jpg has its last ".." at 4, leaving \/upload\/a.jpg, which
                     // the Replace below turns into /upload/a.jpg.
-                    if (url2.LastIndexOf("..") > 0)
+                    if (imageUrl.LastIndexOf("..") > 0)
                     {
-                        url2 = url2.Substring(url2.LastIndexOf("..") + 2);
+                        imageUrl = imageUrl.Substring(imageUrl.LastIndexOf("..") + 2);
                     }
-                    curPage.SetValue("tp" + index.ToString(), url2.Replace("\\/", "/"));
+                    curPage.SetValue("tp" + index.ToString(), imageUrl.Replace("\\/", "/"));
                     // The index advances only on a parsed reply, so stored paths always fill tp1,
                     // tp2 and so on without gaps.
                     index++;
