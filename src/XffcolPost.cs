@@ -74,8 +74,7 @@ namespace HouseClient
             }
             else
             {
-                string flag = GetErrorMessage(body, "LoginProc");
-                LoginCallback(false, flag);
+                LoginCallback(false, GetErrorMessage(body, "LoginProc"));
             }
         }
 
@@ -568,13 +567,11 @@ namespace HouseClient
                     return;
                 }
 
-                string flag = GetErrorMessage(body, "PostHouseData 2");
-                PostNext(flag);
+                PostNext(GetErrorMessage(body, "PostHouseData 2"));
             }
             else
             {
-                string flag = GetErrorMessage(body, "PostHouseData");
-                PostNext(flag);
+                PostNext(GetErrorMessage(body, "PostHouseData"));
             }
         }
 
@@ -620,8 +617,7 @@ namespace HouseClient
             double n = 20.0 * 12.0;
             double i = 0.005458333333333333;
             double R = (1 + i);
-            double d = n * i * power(R, n) / (power(R, n) - 1);
-            return d;
+            return n * i * power(R, n) / (power(R, n) - 1);
         }
 
         /// <summary>
